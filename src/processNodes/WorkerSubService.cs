@@ -3,7 +3,6 @@ using Microsoft.UltraCam.Core.Managed.Units;
 using Microsoft.UltraCam.UltraMap.Framework.Configuration;
 using Microsoft.UltraCam.UltraMap.Framework.Core;
 using Microsoft.UltraCam.UltraMap.Framework.Core.Communication;
-using Microsoft.UltraCam.UltraMap.Framework.Core.Configuration;
 using Microsoft.UltraCam.UltraMap.Framework.Core.Data;
 using Microsoft.UltraCam.UltraMap.Framework.Core.Jobs.Data;
 using Microsoft.UltraCam.UltraMap.Framework.Core.Jobs.Logging;
@@ -1739,7 +1738,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
                             if (taskParams.Cancelled)
                                 return false;
 
-                            string dstPath = (fileInfo.DirectoryName + "\\").Replace(srcDir.FullName, targetDir);
+                            string dstPath = (fileInfo.DirectoryName + Path.DirectorySeparatorChar).Replace(srcDir.FullName, targetDir);
 
                             ValuePair<Int64, Int64> copiedBytes = new ValuePair<long, long>(0, 0);
                             if (CopyFileToDestination(out copiedBytes, fileInfo.FullName, Path.Combine(dstPath, fileInfo.Name), copyAction, taskParams, logContext))

@@ -4,7 +4,6 @@ using System.Security.Principal;
 using System.ServiceModel;
 using System.Threading;
 using Microsoft.UltraCam.Core.Managed;
-using Microsoft.UltraCam.Core.Managed.ProcessInformation;
 using Microsoft.UltraCam.Core.Managed.SystemInformation;
 using Microsoft.UltraCam.UltraMap.Framework.Configuration;
 using Microsoft.UltraCam.UltraMap.Framework.Core;

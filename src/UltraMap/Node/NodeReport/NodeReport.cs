@@ -1,5 +1,4 @@
 using Microsoft.UltraCam.Core.Managed;
-using Microsoft.UltraCam.UltraMap.Framework.Core.Configuration;
 using Microsoft.UltraCam.UltraMap.Framework.Core.Logging;
 using Microsoft.UltraCam.UltraMap.Framework.Core.Report;
 
