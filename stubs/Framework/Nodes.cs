@@ -12,6 +12,7 @@ using Microsoft.UltraCam.Core.Managed.SystemInformation;
 using Microsoft.UltraCam.UltraMap.Framework.Core.Assemblies;
 using Microsoft.UltraCam.UltraMap.Framework.Core.Communication;
 using Microsoft.UltraCam.UltraMap.Framework.Core.Data;
+using Microsoft.UltraCam.UltraMap.Framework.Core.Logging;
 using Microsoft.UltraCam.UltraMap.Framework.Core.Nodes.Data;
 
 namespace Microsoft.UltraCam.UltraMap.Framework.Core.Nodes
@@ -306,10 +307,11 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Core.Nodes.Communication
         [OperationContract] NodeSvcManagerResultData Unregister(OrderRequest<string> request);
     }
 
+    /// <summary>The coordinator's node-manager and task-update services share one address (one TCP listener in Mono).</summary>
     public static class ConfigNodeSvcManager<TBinding> where TBinding : Binding, new()
     {
         public static Binding GetBinding() { return ServiceConfig.GetBinding<TBinding>(); }
-        public static EndpointAddress GetEndpointAddress(HostInfo host) { return ServiceConfig.GetAddress<TBinding>(host, 0, typeof(IWcfNodeSvcManager)); }
+        public static EndpointAddress GetEndpointAddress(HostInfo host) { return ServiceConfig.GetAddress<TBinding>(host, 0, "Coordinator"); }
     }
 
     internal class ProxyNodeSvcManagerResult : IProxyNodeSvcManagerResult
@@ -332,6 +334,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Core.Nodes.Communication
         {
             RegistrationInfo info = registrationInfo;
             var result = Call(channel => channel.Register(ref info, request));
+            Tracer.Info(LogHelper.CreateInMessageInfo(request.Context, "Node registration answered (result=<" + result + ">)."));
             registrationInfo = info;
             return result;
         }
@@ -340,13 +343,16 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Core.Nodes.Communication
         {
             RegistrationInfo info = registrationInfo;
             var result = Call(channel => channel.UpdateNodeState(ref info, request));
+            Tracer.Verbose(LogHelper.CreateInMessageInfo(request.Context, "Node update answered (result=<" + result + ">)."));
             registrationInfo = info;
             return result;
         }
 
         public IProxyNodeSvcManagerResult Unregister(OrderRequest<string> request)
         {
-            return Call(channel => channel.Unregister(request));
+            var result = Call(channel => channel.Unregister(request));
+            Tracer.Info(LogHelper.CreateInMessageInfo(request.Context, "Node unregistration answered (result=<" + result + ">)."));
+            return result;
         }
 
         private IProxyNodeSvcManagerResult Call(Func<IWcfNodeSvcManager, NodeSvcManagerResultData> operation)

@@ -354,7 +354,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Core.Processing.Communication
     public static class ConfigTaskUpdate<TBinding> where TBinding : Binding, new()
     {
         public static Binding GetBinding() { return ServiceConfig.GetBinding<TBinding>(); }
-        public static EndpointAddress GetEndpointAddress(HostInfo host) { return ServiceConfig.GetAddress<TBinding>(host, 0, typeof(IWcfTaskUpdate)); }
+        public static EndpointAddress GetEndpointAddress(HostInfo host) { return ServiceConfig.GetAddress<TBinding>(host, 0, "Coordinator"); }
     }
 
     public static class ConfigTaskProcessing<TBinding> where TBinding : Binding, new()
