@@ -5,6 +5,7 @@
 //   abort <jobId> <taskId>
 //   config <operation> [args...]      (an operation of IWcfBackEndSvcConfiguration)
 //   report <dir>
+//   fileaction <jobId> <taskId> <source> <destination>   (as a running task asks the node for it: copy into its target)
 //   tracelevel <level>
 //   quit
 // Commands go to the node that registered last. The stand-in holds no licence: it hands out the LicenseConflict bit.
@@ -265,6 +266,11 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Coordinator
                     string directory = Path.GetFullPath(words[1]);
                     CallNode<IWcfBackEndReport>(ConfigNodeBackEndReport<NetTcpBinding>.GetBinding(), ConfigNodeBackEndReport<NetTcpBinding>.GetEndpointAddress(NodeHost()),
                         "CreateReport " + directory, node => node.CreateReport(directory));
+                    break;
+                case "fileaction":
+                    var action = new FileAction(words[3], words[4], CopyAction.Copy);
+                    CallNode<IWcfTaskExecutionFeedback>(ConfigTaskExecutionFeedback.GetBinding(), ConfigTaskExecutionFeedback.GetEndpointAddress(NodeHost(), ""),
+                        "ProcessFileAction " + words[3] + " " + words[4], node => node.ProcessFileAction(new ProcessDescriptor(new TaskDescriptor(int.Parse(words[1]), int.Parse(words[2]))), action));
                     break;
                 default:
                     CoordinatorService.Print("Unknown command: " + words[0]);

@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.Text;
 using System.Threading;
 using Microsoft.UltraCam.Core.Managed;
@@ -81,12 +82,6 @@ namespace Microsoft.UltraCam.UltraMap.Framework.SampleTask
                 return new TaskResult(TaskReturnCode.TaskError, 2, log);
             }
 
-            var node = new HostInfo(Dns.GetHostName(), UmfConfiguration.NodeSvcPortNumber);
-            IWcfTaskExecutionFeedback feedback = new ChannelFactory<IWcfTaskExecutionFeedback>(ConfigTaskExecutionFeedback.GetBinding(),
-                ConfigTaskExecutionFeedback.GetEndpointAddress(node, "")).CreateChannel();
-            IWcfTaskExecutionRequest request = new ChannelFactory<IWcfTaskExecutionRequest>(ConfigTaskExecutionRequest.GetBinding(),
-                ConfigTaskExecutionRequest.GetEndpointAddress(node, "")).CreateChannel();
-
             string resource = DescribeDirectory(CachedResourceDirectory);
             string[] inputs = Directory.GetFiles(InputDirectory).OrderBy(f => f, StringComparer.Ordinal).ToArray();
             var resultNames = new List<string>();
@@ -98,7 +93,8 @@ namespace Microsoft.UltraCam.UltraMap.Framework.SampleTask
                     Path.GetFileName(inputs[i]), text.Split('\n').Count(l => l.Length > 0),
                     text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Length, text.Length, resource));
                 resultNames.Add(resultName);
-                feedback.SetExecutionProgress(processIdentifier, new ExecutionProgress(100.0 * (i + 1) / inputs.Length, "Processed " + Path.GetFileName(inputs[i])));
+                var progress = new ExecutionProgress(100.0 * (i + 1) / inputs.Length, "Processed " + Path.GetFileName(inputs[i]));
+                Feedback(node => { node.SetExecutionProgress(processIdentifier, progress); return true; });
                 log.AddDebugInfo("Computed " + resultName + ".");
             }
             for (int second = 0; second < RunSeconds; second++)
@@ -106,30 +102,59 @@ namespace Microsoft.UltraCam.UltraMap.Framework.SampleTask
 
             if (resultNames.Count > 0)
             {
-                TaskFeedbackFileActionResult copy = feedback.ProcessFileAction(processIdentifier,
-                    new FileAction(Path.Combine(ResultDirectory, resultNames[0]), Path.Combine("fileaction", resultNames[0]), CopyAction.Copy));
+                var action = new FileAction(Path.Combine(ResultDirectory, resultNames[0]), Path.Combine("fileaction", resultNames[0]), CopyAction.Copy);
+                TaskFeedbackFileActionResult copy = Feedback(node => node.ProcessFileAction(processIdentifier, action));
                 Report(log, "File action", copy.Result == TaskFeedbackFileActionResult.TaskFeedbackResult.Succeeded, copy.Status.ToString());
             }
 
             var fileSet = new FileSetEntity(Guid.NewGuid(), TargetDir, resultNames);
             var batch = new BatchEntity(Guid.NewGuid(), processIdentifier.Task.JobId, new[] { fileSet.Id });
-            TaskUpdateResultData commit = feedback.CommitOutputFileSets(processIdentifier, new List<FileSetEntity> { fileSet }, batch.Id);
+            TaskUpdateResultData commit = Feedback(node => node.CommitOutputFileSets(processIdentifier, new List<FileSetEntity> { fileSet }, batch.Id));
             Report(log, "Commit of file set " + fileSet.Id, commit.ResultValue == TaskUpdateResult.Ok, commit.ErrorMessage);
-            commit = feedback.CommitBatch(processIdentifier, batch);
+            commit = Feedback(node => node.CommitBatch(processIdentifier, batch));
             Report(log, "Commit of batch " + batch.Id, commit.ResultValue == TaskUpdateResult.Ok, commit.ErrorMessage);
 
-            List<FileSetEntity> fileSets;
-            Report(log, "GetFileSets", request.GetFileSets(out fileSets, processIdentifier, TargetDir, null, new List<Guid> { fileSet.Id }), null);
+            List<FileSetEntity> fileSets = null;
+            Report(log, "GetFileSets", Request(node => node.GetFileSets(out fileSets, processIdentifier, TargetDir, null, new List<Guid> { fileSet.Id })), null);
             foreach (FileSetEntity set in fileSets)
                 log.AddDebugInfo("File set " + set.Id + " root=<" + set.RootPath + "> files=<" + string.Join(",", set.FileNames) + ">");
-            List<BatchEntity> batches;
-            Report(log, "GetOutputBatches", request.GetOutputBatches(out batches, processIdentifier, TargetDir), null);
+            List<BatchEntity> batches = null;
+            Report(log, "GetOutputBatches", Request(node => node.GetOutputBatches(out batches, processIdentifier, TargetDir)), null);
             foreach (BatchEntity entity in batches)
                 log.AddDebugInfo("Batch " + entity.Id + " job=<" + entity.JobId + "> file_sets=<" + string.Join(",", entity.FileSetIds) + ">");
 
             File.WriteAllLines(Path.Combine(LoggingDirectory, "task_" + processIdentifier.Task.GlobalId + ".log"),
                 log.StatusList.Select(item => item.Level + " " + item.Message));
             return new TaskResult(log.HasError() ? TaskReturnCode.TaskError : TaskReturnCode.OK, log.HasError() ? 3 : 0, log);
+        }
+
+        private static TResult Feedback<TResult>(Func<IWcfTaskExecutionFeedback, TResult> operation)
+        {
+            return Call(ConfigTaskExecutionFeedback.GetBinding(), ConfigTaskExecutionFeedback.GetEndpointAddress(Node, ""), operation);
+        }
+
+        private static TResult Request<TResult>(Func<IWcfTaskExecutionRequest, TResult> operation)
+        {
+            return Call(ConfigTaskExecutionRequest.GetBinding(), ConfigTaskExecutionRequest.GetEndpointAddress(Node, ""), operation);
+        }
+
+        private static HostInfo Node { get { return new HostInfo(Dns.GetHostName(), UmfConfiguration.NodeSvcPortNumber); } }
+
+        /// <summary>One channel per call: Mono serves one session of the node's task execution host at a time.</summary>
+        private static TResult Call<TContract, TResult>(Binding binding, EndpointAddress address, Func<TContract, TResult> operation)
+        {
+            var factory = new ChannelFactory<TContract>(binding, address);
+            try
+            {
+                TResult result = operation(factory.CreateChannel());
+                factory.Close();
+                return result;
+            }
+            catch (Exception)
+            {
+                factory.Abort();
+                throw;
+            }
         }
 
         private static void Report(Status log, string operation, bool succeeded, string details)
