@@ -148,9 +148,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Coordinator
             foreach (FileSetEntity entity in entities)
                 Print("CommitOutputFileSets task=<" + processDescriptor.Task.GlobalId + "> batch=<" + batchId + "> file_set=<" + entity.Id
                     + "> root=<" + entity.RootPath + "> files=<" + string.Join(",", entity.FileNames) + ">");
-            string targetDir;
-            lock (m_SyncRoot)
-                m_Tasks.TryGetValue(processDescriptor.Task.GlobalId, out targetDir);
+            string targetDir = TargetDir(processDescriptor);
             if (targetDir != null)
                 JobDataSetFileControl.AddFileSets(targetDir, entities);
             return TaskAnswer(processDescriptor, false);
@@ -161,9 +159,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Coordinator
             foreach (BatchEntity entity in entities)
                 Print("CommitOutputBatches task=<" + processDescriptor.Task.GlobalId + "> batch=<" + entity.Id + "> job=<" + entity.JobId
                     + "> file_sets=<" + string.Join(",", entity.FileSetIds) + ">");
-            string targetDir;
-            lock (m_SyncRoot)
-                m_Tasks.TryGetValue(processDescriptor.Task.GlobalId, out targetDir);
+            string targetDir = TargetDir(processDescriptor);
             if (targetDir != null)
                 JobDataSetFileControl.AddBatches(targetDir, entities);
             return TaskAnswer(processDescriptor, false);
@@ -193,6 +189,14 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Coordinator
                 return new TaskUpdateResultData { ResultValue = TaskUpdateResult.OwnershipLost };
             }
             return TaskAnswer(processDescriptor, false);
+        }
+
+        private string TargetDir(ProcessDescriptor processDescriptor)
+        {
+            string targetDir;
+            lock (m_SyncRoot)
+                m_Tasks.TryGetValue(processDescriptor.Task.GlobalId, out targetDir);
+            return targetDir;
         }
 
         private TaskUpdateResultData TaskAnswer(ProcessDescriptor processDescriptor, bool finished)
