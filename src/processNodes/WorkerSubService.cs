@@ -439,6 +439,8 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
         public bool StartRequired { get; private set; }
         public void HandleNodeUpdateResult(IProxyNodeSvcManagerResult result, bool updateBasedOnKeepAliveInterval)
         {
+            // the tasks are aborted outside the lock: a finishing worker thread takes m_SyncRoot
+            List<WorkerThreadContainer> workerThreadsToAbort = new List<WorkerThreadContainer>();
             lock (m_SyncRoot)
             {
                 if (result.HasError)
@@ -447,36 +449,39 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
 
                     if (m_FailedNodeUpdateTries >= 3)
                     {
-                        foreach (KeyValuePair<string, WorkerThreadContainer> kvp in m_WorkerThreads)
-                        {
-                            if (kvp.Value != null)
-                            {
-                                LogError(kvp.Value.Parameters.Context, "Aborting task executions due to several node update retries.");
-
-                                bool success = false;
-                                try
-                                {
-                                    kvp.Value.StopProcessing();
-                                    success = true;
-                                    LogInfo(kvp.Value.Parameters.Context, LogHelperJob.CreateInfoLog("Task aborted successfully.", kvp.Value.Parameters.ProcessIdentifier.Task.JobId, kvp.Value.Parameters.ProcessIdentifier.Task.TaskId));
-                                }
-                                catch (Exception ex)
-                                {
-                                    LogError(kvp.Value.Parameters.Context, ex, "Unexpected exception while aborting task execution.");
-                                }
-
-                                if (!success)
-                                {
-                                    LogWarning(kvp.Value.Parameters.Context, "Failed to abort task execution.");
-                                }
-                            }
-                        }
+                        workerThreadsToAbort = m_WorkerThreads.Values.ToList();
                         m_FailedNodeUpdateTries = 0;
                     }
                 }
                 else
                 {
                     m_FailedNodeUpdateTries = 0;
+                }
+            }
+
+            foreach (WorkerThreadContainer worker in workerThreadsToAbort)
+            {
+                WorkerThreadParameters parameters = worker?.Parameters;
+                if (parameters != null)
+                {
+                    LogError(parameters.Context, "Aborting task executions due to several node update retries.");
+
+                    bool success = false;
+                    try
+                    {
+                        worker.StopProcessing();
+                        success = true;
+                        LogInfo(parameters.Context, LogHelperJob.CreateInfoLog("Task aborted successfully.", parameters.ProcessIdentifier.Task.JobId, parameters.ProcessIdentifier.Task.TaskId));
+                    }
+                    catch (Exception ex)
+                    {
+                        LogError(parameters.Context, ex, "Unexpected exception while aborting task execution.");
+                    }
+
+                    if (!success)
+                    {
+                        LogWarning(parameters.Context, "Failed to abort task execution.");
+                    }
                 }
             }
         }

@@ -143,6 +143,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
             }
 
             m_ConfigServiceHost?.Abort();
+            m_NodeReportServiceHost?.Abort();
 
             m_Disposed = true;
         }
