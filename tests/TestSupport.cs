@@ -128,13 +128,17 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
         public KeepAliveService KeepAlive { get; private set; }
         public WorkerSubService Worker { get; private set; }
 
-        /// <summary>A new directory under the test's root holding the given files (name, content, name, content...).</summary>
+        /// <summary>A directory under the test's root holding the given files (name, content, name, content...).</summary>
         public string Directory(string name, params string[] files)
         {
             string path = Path.Combine(Root, name);
             System.IO.Directory.CreateDirectory(path);
             for (int i = 0; i + 1 < files.Length; i += 2)
-                File.WriteAllText(Path.Combine(path, files[i]), files[i + 1]);
+            {
+                // a running task may be reading the files of an earlier call
+                if (!File.Exists(Path.Combine(path, files[i])))
+                    File.WriteAllText(Path.Combine(path, files[i]), files[i + 1]);
+            }
             return path;
         }
 
