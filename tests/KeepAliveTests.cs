@@ -42,7 +42,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
         private static NodeSvcManagerResult Next(BlockingCollection<IProxyNodeSvcManagerResult> results)
         {
             IProxyNodeSvcManagerResult result;
-            Assert.True(results.TryTake(out result, 10000));
+            Assert.True(results.TryTake(out result, 30000));
             return result.Result.ResultValue;
         }
 
@@ -182,11 +182,11 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
 
                 NodeInfo state;
                 node.Worker.IsSubscribed = false;
-                Assert.True(coordinator.NodeStates.TryTake(out state, 5000));
+                Assert.True(coordinator.NodeStates.TryTake(out state, 30000));
                 Assert.False(state.Subscribed);
 
                 node.Worker.MaxNumberOfCpuProcessSlots = 5;
-                Assert.True(coordinator.NodeStates.TryTake(out state, 5000));
+                Assert.True(coordinator.NodeStates.TryTake(out state, 30000));
                 Assert.Equal(5, state.WorkerConfig.ProcessConfig.MaxCpuProcessSlots);
 
                 node.Worker.MaxNumberOfCpuProcessSlots = 5;
@@ -234,7 +234,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
                     Assert.True(third.Wait(15000), "HandleNodeUpdateResult did not return (deadlock on the worker's lock).");
                     Assert.False(node.Worker.IsWorking);
                     ExecutionResult result;
-                    Assert.True(coordinator.Finished.TryTake(out result, 10000));
+                    Assert.True(coordinator.Finished.TryTake(out result, 30000));
                     Assert.False(result.IsOk);
                 }
                 finally

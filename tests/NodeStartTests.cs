@@ -22,7 +22,9 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
             {
                 node.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
                 node.BeginOutputReadLine();
-                Assert.True(Wait.Until(() => { lock (output) return output.ToString().Contains("Communication error"); }));
+                Assert.True(Wait.Until(() => { lock (output) return output.ToString().Contains("Node registration answered"); }));
+                // Mono's listener threads must be running before the hosts close: a host aborted while one starts crashes Mono
+                System.Threading.Thread.Sleep(2000);
 
                 node.StandardInput.WriteLine("quit");
                 Assert.True(node.WaitForExit(60000));
@@ -30,6 +32,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
             }
             string log = output.ToString();
             Assert.Contains("ENVIRONMENT_NODE (coordinator_hostname=<localhost> coordinator_port=<8700> node_port=<8710>", log);
+            Assert.Contains("Communication error", log);
             Assert.DoesNotContain("Version problem", log);
             Assert.DoesNotContain("Unexpected exception", log);
             Assert.Contains("Worker sub service successfully stopped.", log);

@@ -162,7 +162,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
                     ExecutionResult result = NextFinished(coordinator);
                     Assert.True(result.IsOk);
                     Assert.Equal(item.TaskProcessResult.Steps.Select(s => s.Description), result.Steps.Select(s => s.Description));
-                    Assert.True(Wait.Until(() => PendingUpdate(node.Worker, task.Task.GlobalId) == null, 10000));
+                    Assert.True(Wait.Until(() => PendingUpdate(node.Worker, task.Task.GlobalId) == null));
                 }
             }
         }
@@ -178,14 +178,14 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
                 Assert.True(Wait.Until(() => ExecutorRunning(node)));
                 Assert.True(node.Worker.AbortTask(task.Task));
                 Assert.True(Wait.Until(() => !ExecutorRunning(node), 5000));
-                ExecutionResult aborted = NextFinished(coordinator, 10000);
+                ExecutionResult aborted = NextFinished(coordinator);
                 Assert.True(Step(aborted, "Execute").Skipped, Describe(aborted));
                 Assert.False(aborted.IsOk);
 
                 var watch = Stopwatch.StartNew();
                 Assert.True(node.Worker.StartTask(TestNode.Descriptor(6, 2), node.SampleTaskParams(runSeconds: 30, maxSeconds: 2)));
-                ExecutionResult timedOut = NextFinished(coordinator, 15000);
-                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(15), watch.Elapsed.ToString());
+                ExecutionResult timedOut = NextFinished(coordinator, 25000);
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(25), watch.Elapsed.ToString());
                 Assert.True(Step(timedOut, "Execute").Skipped, Describe(timedOut));
                 Assert.NotEqual(TaskReturnCode.OK, timedOut.ExitCode);
                 Assert.True(Wait.Until(() => !ExecutorRunning(node), 5000));

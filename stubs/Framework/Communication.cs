@@ -67,7 +67,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Core.Communication
                 return new NetNamedPipeBinding(NetNamedPipeSecurityMode.None) { MaxReceivedMessageSize = int.MaxValue };
 
             // ReceiveTimeout also bounds Mono's wait for the next connection, which a rare race in its TCP listener can miss.
-            var binding = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue, MaxBufferSize = int.MaxValue, ReceiveTimeout = TimeSpan.FromSeconds(3) };
+            var binding = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue, MaxBufferSize = int.MaxValue, ReceiveTimeout = TimeSpan.FromSeconds(10) };
             binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
             binding.ReaderQuotas.MaxArrayLength = int.MaxValue;
             return binding;
