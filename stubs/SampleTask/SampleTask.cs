@@ -140,20 +140,28 @@ namespace Microsoft.UltraCam.UltraMap.Framework.SampleTask
 
         private static HostInfo Node { get { return new HostInfo(Dns.GetHostName(), UmfConfiguration.NodeSvcPortNumber); } }
 
-        /// <summary>One channel per call: Mono serves one session of the node's task execution host at a time.</summary>
+        /// <summary>
+        /// One channel per call: Mono serves one session of the node's task execution host at a time. A call whose
+        /// connection Mono's transport resets is made once more (the node's operations may be repeated).
+        /// </summary>
         private static TResult Call<TContract, TResult>(Binding binding, EndpointAddress address, Func<TContract, TResult> operation)
         {
-            var factory = new ChannelFactory<TContract>(binding, address);
-            try
+            for (int attempt = 1; ; attempt++)
             {
-                TResult result = operation(factory.CreateChannel());
-                factory.Close();
-                return result;
-            }
-            catch (Exception)
-            {
-                factory.Abort();
-                throw;
+                var factory = new ChannelFactory<TContract>(binding, address);
+                try
+                {
+                    TResult result = operation(factory.CreateChannel());
+                    factory.Close();
+                    return result;
+                }
+                catch (Exception ex) when (ex is CommunicationException || ex is IOException)
+                {
+                    factory.Abort();
+                    if (attempt == 2)
+                        throw;
+                    Tracer.Warning("Call to the node failed, once more: " + ex.Message);
+                }
             }
         }
 
