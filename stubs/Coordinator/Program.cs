@@ -329,17 +329,14 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Coordinator
         private static object CallNode<TContract>(Binding binding, EndpointAddress address, string call, Func<TContract, object> operation)
         {
             CoordinatorService.Print("Calling " + call + " at " + address.Uri);
-            var factory = new ChannelFactory<TContract>(binding, address);
             try
             {
-                object answer = operation(factory.CreateChannel());
+                object answer = ServiceConfig.Call(binding, address, operation);
                 CoordinatorService.Print("  answer of " + call.Split(' ')[0] + ": " + Format(answer));
-                factory.Close();
                 return answer;
             }
             catch (Exception ex)
             {
-                factory.Abort();
                 CoordinatorService.Print("  " + call.Split(' ')[0] + " failed: " + (ex is TargetInvocationException ? ex.InnerException : ex).Message);
                 return null;
             }

@@ -79,6 +79,12 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Core.Assemblies
 
     public static class AssemblyDependencyCollector
     {
+        /// <summary>The .dll and .exe files beside the running program.</summary>
+        public static IEnumerable<string> GetAssemblyFilesBesideProgram()
+        {
+            return Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll").Concat(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.exe"));
+        }
+
         /// <summary>Catalogs each context's assemblies with their references to the assemblies installed beside the program.</summary>
         public static Status CollectDependencies(out AssemblyContextList installedAssemblies, List<IAssemblyLoaderArgs> loaderArgs)
         {
@@ -86,7 +92,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Core.Assemblies
             installedAssemblies = new AssemblyContextList();
 
             var installed = new Dictionary<string, Version>();
-            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll").Concat(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.exe")))
+            foreach (string file in GetAssemblyFilesBesideProgram())
             {
                 try
                 {

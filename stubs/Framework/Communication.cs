@@ -73,6 +73,23 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Core.Communication
             return binding;
         }
 
+        /// <summary>Calls an operation over a channel of its own, closed after the call and aborted when it fails.</summary>
+        public static TResult Call<TContract, TResult>(Binding binding, EndpointAddress address, Func<TContract, TResult> operation)
+        {
+            var factory = new ChannelFactory<TContract>(binding, address);
+            try
+            {
+                TResult result = operation(factory.CreateChannel());
+                factory.Close();
+                return result;
+            }
+            catch (Exception)
+            {
+                factory.Abort();
+                throw;
+            }
+        }
+
         public static EndpointAddress GetAddress<TBinding>(HostInfo host, int portOffset, Type contract)
         {
             return GetAddress<TBinding>(host, portOffset, contract.Name);

@@ -74,26 +74,30 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Core.Jobs.Data
         public static void AddFileSets(string jobDestinationPath, IEnumerable<FileSetEntity> entities)
         {
             foreach (FileSetEntity entity in entities)
-                Write(Path.Combine(jobDestinationPath, "_jobdata", "filesets"), entity.Id, entity);
+                Write(FileSetFolder(jobDestinationPath), entity.Id, entity);
         }
 
         public static void AddBatches(string jobDestinationPath, IEnumerable<BatchEntity> entities)
         {
             foreach (BatchEntity entity in entities)
-                Write(Path.Combine(jobDestinationPath, "_jobdata", "batches"), entity.Id, entity);
+                Write(BatchFolder(jobDestinationPath), entity.Id, entity);
         }
 
         public static IEnumerable<BatchEntity> GetOutputBatches(int jobId, string jobDestinationPath)
         {
-            return Read<BatchEntity>(Path.Combine(jobDestinationPath, "_jobdata", "batches")).Where(b => b.JobId == jobId).ToList();
+            return Read<BatchEntity>(BatchFolder(jobDestinationPath)).Where(b => b.JobId == jobId).ToList();
         }
 
         /// <summary>The job's file sets with the given ids; all of them when no id is given.</summary>
         public static IEnumerable<FileSetEntity> GetFileSets(string jobDestinationPath, List<Guid> fromInputRepository, List<Guid> fromOutputRepository)
         {
             var ids = (fromInputRepository ?? new List<Guid>()).Concat(fromOutputRepository ?? new List<Guid>()).ToList();
-            return Read<FileSetEntity>(Path.Combine(jobDestinationPath, "_jobdata", "filesets")).Where(f => ids.Count == 0 || ids.Contains(f.Id)).ToList();
+            return Read<FileSetEntity>(FileSetFolder(jobDestinationPath)).Where(f => ids.Count == 0 || ids.Contains(f.Id)).ToList();
         }
+
+        private static string FileSetFolder(string jobDestinationPath) { return Path.Combine(jobDestinationPath, "_jobdata", "filesets"); }
+
+        private static string BatchFolder(string jobDestinationPath) { return Path.Combine(jobDestinationPath, "_jobdata", "batches"); }
 
         private static void Write<T>(string directory, Guid id, T entity)
         {

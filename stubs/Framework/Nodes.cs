@@ -149,8 +149,6 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Core.Nodes.Data
 
         [DataMember] private Dictionary<string, ProcessEntry> m_Processes = new Dictionary<string, ProcessEntry>();
 
-        public IDictionary<string, ProcessEntry> Processes { get { return m_Processes; } }
-
         public bool GetState(ref WorkerThreadState state, string globalTaskId)
         {
             ProcessEntry entry;

@@ -191,8 +191,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Core.Processing.Helper
         {
             var plugIns = new List<TaskPlugInInfo>();
             string framework = typeof(TaskDefinition).Assembly.GetName().Name;
-            var files = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll").Concat(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.exe"));
-            foreach (string file in files)
+            foreach (string file in AssemblyDependencyCollector.GetAssemblyFilesBesideProgram())
             {
                 Type[] types;
                 try

@@ -15,6 +15,7 @@ using System.Threading;
 using Microsoft.UltraCam.Core.Managed;
 using Microsoft.UltraCam.UltraMap.Framework.CommonCore;
 using Microsoft.UltraCam.UltraMap.Framework.Configuration;
+using Microsoft.UltraCam.UltraMap.Framework.Core.Communication;
 using Microsoft.UltraCam.UltraMap.Framework.Core.Data;
 using Microsoft.UltraCam.UltraMap.Framework.Core.Jobs.Data;
 using Microsoft.UltraCam.UltraMap.Framework.Core.Processing.Communication;
@@ -148,16 +149,12 @@ namespace Microsoft.UltraCam.UltraMap.Framework.SampleTask
         {
             for (int attempt = 1; ; attempt++)
             {
-                var factory = new ChannelFactory<TContract>(binding, address);
                 try
                 {
-                    TResult result = operation(factory.CreateChannel());
-                    factory.Close();
-                    return result;
+                    return ServiceConfig.Call(binding, address, operation);
                 }
                 catch (Exception ex) when (ex is CommunicationException || ex is IOException)
                 {
-                    factory.Abort();
                     if (attempt == 2)
                         throw;
                     Tracer.Warning("Call to the node failed, once more: " + ex.Message);
