@@ -1,6 +1,5 @@
 // Stand-in for the UltraMap framework: the node's configuration, loaded once from the settings file UMNode.exe.config.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;

@@ -163,8 +163,6 @@ namespace Microsoft.UltraCam.Core.Managed
     {
         [DataMember] public string Domain { get; set; }
         [DataMember] public string UserName { get; set; }
-
-        public override string ToString() { return string.IsNullOrEmpty(Domain) ? UserName : Domain + "\\" + UserName; }
     }
 
     public static class CredentialController

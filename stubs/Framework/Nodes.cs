@@ -143,7 +143,6 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Core.Nodes.Data
         public class ProcessEntry
         {
             [DataMember] public WorkerThreadState State { get; set; }
-            [DataMember] public int MaxNumberOfSlots { get; set; }
             [DataMember] public ProcessInfo.ProcessUtilization Utilization { get; set; }
         }
 
@@ -169,7 +168,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Core.Nodes.Data
         {
             if (m_Processes.ContainsKey(globalTaskId))
                 return false;
-            m_Processes[globalTaskId] = new ProcessEntry { State = WorkerThreadState.Unknown, MaxNumberOfSlots = maxNumberOfSlots, Utilization = utilization };
+            m_Processes[globalTaskId] = new ProcessEntry { State = WorkerThreadState.Unknown, Utilization = utilization };
             return true;
         }
 
@@ -284,7 +283,6 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Core.Nodes.Communication
     public interface IProxyNodeSvcManagerResult
     {
         bool HasError { get; }
-        bool HasCommError { get; }
         NodeSvcManagerResultData Result { get; }
     }
 
