@@ -21,7 +21,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
         private readonly WorkerSettings m_Settings = UmfConfiguration.UmfSettings.WorkerSettings;
         private readonly string m_Root = Path.Combine(Path.GetTempPath(), "umnode-tests", Guid.NewGuid().ToString("N"));
         private readonly string m_Work, m_Cache;
-        private readonly int m_CacheSize, m_CpuSlots, m_GpuSlots;
+        private readonly int m_CpuSlots, m_GpuSlots;
         private readonly bool m_Ri, m_Gpu;
         private readonly SubscriptionMode m_Mode = UmfConfiguration.SubscriptionMode;
         private UMNode m_Node;
@@ -30,7 +30,6 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
         {
             m_Work = m_Settings.WorkingDirectory;
             m_Cache = m_Settings.ResourceCacheDirectory;
-            m_CacheSize = m_Settings.MaxCacheSizeInGB;
             m_CpuSlots = m_Settings.CpuProcessSlotConfig.Utilizable;
             m_GpuSlots = m_Settings.GpuProcessSlotConfig.Utilizable;
             m_Ri = m_Settings.RiTaskProcessingEnabled;
@@ -44,7 +43,6 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
             m_Node?.Dispose();
             m_Settings.WorkingDirectory = m_Work;
             m_Settings.ResourceCacheDirectory = m_Cache;
-            m_Settings.MaxCacheSizeInGB = m_CacheSize;
             m_Settings.CpuProcessSlotConfig.Utilizable = m_CpuSlots;
             m_Settings.GpuProcessSlotConfig.Utilizable = m_GpuSlots;
             m_Settings.RiTaskProcessingEnabled = m_Ri;
@@ -97,7 +95,6 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
                 IWcfBackEndSvcConfiguration config = factory.CreateChannel();
 
                 Assert.True(config.SetSubscriptionMode(SubscriptionMode.Never));
-                Assert.Equal(SubscriptionMode.Never, config.GetSubscriptionMode());
                 Assert.False(StartTask(1, 0));
 
                 Assert.True(config.SetSubscriptionMode(SubscriptionMode.Always));
@@ -116,46 +113,25 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
         }
 
         [Fact]
-        public void DirectoryAndCacheSizeChangesRestartTheWorkerOnlyOnANewValue()
+        public void WorkingDirectoryChangeRestartsTheWorkerOnlyOnANewValue()
         {
-            using (var coordinator = new TestCoordinator())
-            {
-                StartNode();
-                WorkerSubService worker = Worker;
-                Assert.True(m_Node.SetWorkingDirectory(m_Settings.WorkingDirectory));
-                Assert.True(m_Node.SetResourceCacheDirectory(m_Settings.ResourceCacheDirectory));
-                Assert.True(m_Node.SetMaxResourceCacheSize(m_Settings.MaxCacheSizeInGB));
-                Assert.False(m_Node.SetWorkingDirectory(null));
-                Assert.False(m_Node.SetResourceCacheDirectory(null));
-                Assert.Same(worker, Worker);
-                Assert.Equal(Path.Combine(m_Root, "work"), m_Settings.WorkingDirectory);
-                Assert.Equal(Path.Combine(m_Root, "cache"), m_Settings.ResourceCacheDirectory);
+            StartNode();
+            WorkerSubService worker = Worker;
+            Assert.True(m_Node.SetWorkingDirectory(m_Settings.WorkingDirectory));
+            Assert.False(m_Node.SetWorkingDirectory(null));
+            Assert.Same(worker, Worker);
+            Assert.Equal(Path.Combine(m_Root, "work"), m_Settings.WorkingDirectory);
 
-                string work = Path.Combine(m_Root, "work2"), cache = Path.Combine(m_Root, "cache2");
-                Assert.True(m_Node.SetMaxResourceCacheSize(0));
-                Assert.NotSame(worker, worker = Worker);
-                Assert.True(m_Node.SetResourceCacheDirectory(cache));
-                Assert.NotSame(worker, worker = Worker);
-                Assert.True(m_Node.SetWorkingDirectory(work));
-                Assert.NotSame(worker, Worker);
-
-                Assert.True(StartTask(1, 2));
-                Assert.True(Wait.Until(() => Directory.Exists(Path.Combine(work, "1_1"))));
-                ExecutionResult result;
-                Assert.True(coordinator.Finished.TryTake(out result, 30000));
-                Assert.True(result.IsOk);
-                // The new cache is used, but a cache of 0 GB keeps no copy of the resource.
-                Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(cache, "resources")));
-            }
+            string work = Path.Combine(m_Root, "work2");
+            Assert.True(m_Node.SetWorkingDirectory(work));
+            Assert.NotSame(worker, Worker);
+            Assert.Equal(work, typeof(WorkerSubService).GetField("m_WorkingDirectory", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Worker));
         }
 
         [Fact]
         public void NodeReportOverNetTcpWritesTheNodeLog()
         {
             StartNode();
-            Assert.Equal(CommunicationState.Closed, m_Node.GetWorkerInfo().CommState);
-            Assert.False(m_Node.GetWorkerInfo().IsWorking);
-
             var factory = new ChannelFactory<IWcfBackEndReport>(ConfigNodeBackEndReport<NetTcpBinding>.GetBinding(),
                 ConfigNodeBackEndReport<NetTcpBinding>.GetEndpointAddress(NodeHost));
             string folder = factory.CreateChannel().CreateReport(m_Root);

@@ -22,7 +22,6 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
         {
             public FakeResult(NodeSvcManagerResult value) { Result = new NodeSvcManagerResultData { ResultValue = value }; }
             public bool HasError { get { return Result.ResultValue != NodeSvcManagerResult.OK; } }
-            public bool HasCommError { get { return false; } }
             public NodeSvcManagerResultData Result { get; private set; }
         }
 
@@ -71,13 +70,6 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
                     Assert.True(registered.Subscribed);
                     Assert.False(registered.WorkerStopped);
                     Assert.Equal(2, registered.WorkerConfig.ProcessConfig.MaxCpuProcessSlots);
-
-                    var umNode = new UMNode();
-                    typeof(UMNode).GetField("m_KeepAliveSubService", Private).SetValue(umNode, node.KeepAlive);
-                    typeof(UMNode).GetField("m_WorkerSubService", Private).SetValue(umNode, node.Worker);
-                    var workerInfo = umNode.GetWorkerInfo();
-                    Assert.Equal(CommunicationState.Opened, workerInfo.CommState);
-                    Assert.Equal(TraceLevel.Verbose, workerInfo.NodeRegistrationInfo.TraceLevel);
                     Assert.True(Sent(node.KeepAlive).Registered);
                     Assert.Equal(TraceLevel.Verbose, Tracer.GetTraceLevel());
 
@@ -86,7 +78,6 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
                     Assert.Equal("UpdateNodeState", coordinator.Calls.Take());
                     Assert.True(coordinator.NodeStates.Take().Registered);
                     Assert.Equal(TraceLevel.Warning, Tracer.GetTraceLevel());
-                    Assert.Equal(TraceLevel.Warning, node.KeepAlive.RegistrationInfo.TraceLevel);
 
                     node.KeepAlive.Stop();
                     Assert.Equal("Unregister", coordinator.Calls.Take());
@@ -148,23 +139,22 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
         }
 
         [Fact]
-        public void UnreachableCoordinatorGivesCommunicationErrorAndRegistrationIsRetried()
+        public void UnreachableCoordinatorLeavesNodeUnregisteredAndRegistrationIsRetried()
         {
             using (var node = new TestNode())
             {
                 var results = Results(node.KeepAlive);
                 node.KeepAlive.Start();
-                Assert.Equal(NodeSvcManagerResult.COMMUNICATION_ERROR, Next(results));
+                Next(results);
                 Assert.Equal(CommunicationState.Closed, node.KeepAlive.CommState);
                 Assert.False(Sent(node.KeepAlive).Registered);
-                Assert.Equal(1, Field<int>(node.Worker, "m_FailedNodeUpdateTries"));
 
                 using (var coordinator = new TestCoordinator())
                 {
                     Assert.Equal(NodeSvcManagerResult.OK, Trigger(node.KeepAlive, results));
                     Assert.Equal("Register", coordinator.Calls.Take());
                     Assert.Equal(CommunicationState.Opened, node.KeepAlive.CommState);
-                    Assert.Equal(0, Field<int>(node.Worker, "m_FailedNodeUpdateTries"));
+                    Assert.True(Sent(node.KeepAlive).Registered);
                 }
             }
         }

@@ -3,11 +3,17 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
+using System.ServiceModel;
 using Microsoft.UltraCam.UltraMap.Framework.CommonCore;
+using Microsoft.UltraCam.UltraMap.Framework.Configuration;
+using Microsoft.UltraCam.UltraMap.Framework.Core.Communication;
+using Microsoft.UltraCam.UltraMap.Framework.Core.Data;
 using Microsoft.UltraCam.UltraMap.Framework.Core.Processing;
+using Microsoft.UltraCam.UltraMap.Framework.Core.Processing.Communication;
 using Microsoft.UltraCam.UltraMap.Framework.Core.Processing.Data;
 using Microsoft.UltraCam.UltraMap.Framework.Core.Processing.TaskPlugin;
 using Xunit;
@@ -48,7 +54,11 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
             using (var coordinator = new TestCoordinator())
             using (var node = new TestNode())
             {
-                Assert.True(node.Worker.StartTask(TestNode.Descriptor(1, 1), node.SampleTaskParams()));
+                // as the coordinator dispatches it: over a channel to the node's task processing service
+                var nodeHost = new HostInfo(Dns.GetHostName(), UmfConfiguration.NodeSvcPortNumber);
+                TaskParams task = node.SampleTaskParams();
+                Assert.True(ServiceConfig.Call(ConfigTaskProcessing<NetTcpBinding>.GetBinding(), ConfigTaskProcessing<NetTcpBinding>.GetEndpointAddress(nodeHost),
+                    (IWcfTaskProcessing processing) => processing.StartTask(TestNode.Descriptor(1, 1), task)));
 
                 ExecutionResult result = NextFinished(coordinator);
                 Assert.True(result.IsOk, Describe(result));
