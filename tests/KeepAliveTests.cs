@@ -79,7 +79,14 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
                     Assert.True(coordinator.NodeStates.Take().Registered);
                     Assert.Equal(TraceLevel.Warning, Tracer.GetTraceLevel());
 
+                    // Stop while an update is inside its coordinator call: the update ends and Stop unregisters without waiting for it to time out
+                    coordinator.NodeDelayMs = 3000;
+                    Field<AutoResetEvent>(node.KeepAlive, "m_NodeUpdateRequired").Set();
+                    Assert.Equal("UpdateNodeState", coordinator.Calls.Take());
+                    var watch = Stopwatch.StartNew();
                     node.KeepAlive.Stop();
+                    Assert.True(watch.ElapsedMilliseconds < 30000, "Stop took " + watch.ElapsedMilliseconds + " ms.");
+                    Assert.Equal(NodeSvcManagerResult.OK, Next(results));
                     Assert.Equal("Unregister", coordinator.Calls.Take());
                     Assert.False(Sent(node.KeepAlive).Registered);
                 }

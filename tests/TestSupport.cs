@@ -57,6 +57,8 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
         public NodeSvcManagerResult NodeAnswer { get; set; } = NodeSvcManagerResult.OK;
         public TraceLevel TraceLevel { get; set; } = TraceLevel.Info;
         public TaskUpdateResult TaskAnswer { get; set; } = TaskUpdateResult.Ok;
+        /// <summary>How long Register and UpdateNodeState take to answer.</summary>
+        public int NodeDelayMs { get; set; }
 
         /// <summary>Operation names in the order received.</summary>
         public BlockingCollection<string> Calls { get; } = new BlockingCollection<string>();
@@ -77,6 +79,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node.Tests
         {
             NodeStates.Add(node);
             Calls.Add(call);
+            Thread.Sleep(NodeDelayMs);
             registrationInfo = new RegistrationInfo { TraceLevel = TraceLevel };
             return new NodeSvcManagerResultData { ResultValue = NodeAnswer };
         }

@@ -311,8 +311,8 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
                 m_SubServiceStatus = new NodeStatus("WorkerSubService", GpuTasksSupported, m_MaxNumberOfCpuProcessSlots, m_MaxNumberOfGpuProcessSlots);
                 m_SubServiceStatus.NodeInfo.Subscribed = m_Subscribed;
                 m_SubServiceStatus.NodeInfo.WorkerConfig.ProcessConfig.ProcessFeature = (ProcessFeature)(int)(ProcessFeature.CpuProcessing |
-                                                                                                             (UmfConfiguration.UmfSettings.WorkerSettings.RiTaskProcessingEnabled ? ProcessFeature.RiTaskProcessing : ProcessFeature.None) |
-                                                                                                             (UmfConfiguration.UmfSettings.WorkerSettings.GpuProcessingEnabled ? ProcessFeature.GpuProcessing : ProcessFeature.None));
+                                                                                                             (m_RiTaskProcessingEnabled ? ProcessFeature.RiTaskProcessing : ProcessFeature.None) |
+                                                                                                             (m_GpuProcessingEnabled ? ProcessFeature.GpuProcessing : ProcessFeature.None));
 
                 // Initialize WCF hosts
                 m_SubServiceStatus.IsHealthy = InitializeTaskProcessingServiceHost();
@@ -2119,9 +2119,10 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
             if (step.Duration.TotalSeconds > 0)
             {
                 int seconds = (step.Duration.Seconds > 0 ? step.Duration.Seconds : 1);
+                durationString = string.Empty;
                 if (step.Duration.Days > 0)
                     durationString += step.Duration.Days + ".";
-                durationString = step.Duration.Hours.ToString().PadLeft(2, '0') + ":" + step.Duration.Minutes.ToString().PadLeft(2, '0') + ":" + seconds.ToString().PadLeft(2, '0');
+                durationString += step.Duration.Hours.ToString().PadLeft(2, '0') + ":" + step.Duration.Minutes.ToString().PadLeft(2, '0') + ":" + seconds.ToString().PadLeft(2, '0');
             }
             if (step.Skipped)
             {

@@ -146,6 +146,13 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
                 }
 
                 m_NodeUpdateRequired.Dispose();
+
+                //close the coordinator channel when not stopped before
+                lock (m_CommSyncRoot)
+                {
+                    m_NodeManager?.Dispose();
+                    m_NodeManager = null;
+                }
             }
 
             m_Disposed = true;
@@ -221,6 +228,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
                 
                 m_RegistrationRequired = true;
                 m_CancelNodeUpdateLoop = false;
+                m_NodeUpdateRequired?.Dispose();
                 m_NodeUpdateRequired = new AutoResetEvent(true);
                 m_NodeUpdateThread = new System.Threading.Thread(NodeUpdateLoop);
                 m_NodeUpdateThread.Start();
@@ -236,7 +244,13 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
                     //stop update loop
                     m_CancelNodeUpdateLoop = true;
                     m_NodeUpdateRequired.Set();
-                    if ( !m_NodeUpdateThread.Join(60000))
+
+                    //the update thread takes the lock after its coordinator call: release it while waiting for the thread
+                    Boolean stopped;
+                    Monitor.Exit(m_SyncRoot);
+                    try { stopped = m_NodeUpdateThread.Join(60000); }
+                    finally { Monitor.Enter(m_SyncRoot); }
+                    if (!stopped)
                     {
                         m_NodeUpdateThread.Abort();
                     }

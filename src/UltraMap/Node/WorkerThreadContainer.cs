@@ -173,10 +173,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
 
         public void Dispose()
         {
-            lock (m_SyncRoot)
-            {
-                Dispose(true);
-            }
+            Dispose(true);
             GC.SuppressFinalize(this);
         }
 
@@ -188,6 +185,9 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
                 {
                     lock (m_SyncRoot)
                     {
+                        // a pending ownership check returns once it has the lock
+                        m_Disposed = true;
+
                         // dispose of timers
                         if (m_TaskOwnerShipCheckTimer != null)
                         {
@@ -195,7 +195,10 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
                             using (AutoResetEvent waitHandle = new AutoResetEvent(false))
                             {
                                 m_TaskOwnerShipCheckTimer.Dispose(waitHandle);
-                                waitHandle.WaitOne();
+                                // the ownership check takes the lock: wait for it with the lock released
+                                Monitor.Exit(m_SyncRoot);
+                                try { waitHandle.WaitOne(); }
+                                finally { Monitor.Enter(m_SyncRoot); }
                                 m_TaskOwnerShipCheckTimer = null;
                             }
                         }
@@ -372,9 +375,10 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
                 {
                     m_MethodAfterFinished(parameters);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     // Just to make sure we are not getting trouble with an exeption handling
+                    Tracer.Error(SENDER, ex, LogHelper.CreateLogMessage(parameters.Context, "Unexpected exception after the task execution finished."));
                 }
                 finally
                 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Microsoft.UltraCam.Core.Managed;
 using Microsoft.UltraCam.Core.Managed.Units;
 using Microsoft.UltraCam.UltraMap.Framework.Core;
@@ -142,6 +143,11 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
                                 // Create log message.
                                 Tracer.Verbose(SENDER, LogHelper.CreateLogMessage(messageCtx, Framework.Resources.LogHelper.CreateLogInfo("Verification of cached resource finished successfully.", resourcePath.Id)));
                             }
+                        }
+                        else
+                        {
+                            available = true;
+                            absolutePath = resourceDirs[0];
                         }
                     }
 
@@ -373,6 +379,11 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
                                 Tracer.Verbose(SENDER, LogHelper.CreateLogMessage(messageCtx, Framework.Resources.LogHelper.CreateLogInfo("Verification of cached file-set finished successfully.", entity.Id)));
                             }
                         }
+                        else
+                        {
+                            available = true;
+                            localEntity.RootPath = resourceDirs[0];
+                        }
                     }
 
                     // Check if resource needs to be downloaded.
@@ -382,7 +393,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
                         Tracer.Info(SENDER, LogHelper.CreateLogMessage(messageCtx, Framework.Resources.LogHelper.CreateLogInfo("Start caching of file-set.", entity.Id)));
 
                         // Get resource size.
-                        int resourceSizeInMB = GetDirectorySize(entity.RootPath); // Get disk usage in MB
+                        int resourceSizeInMB = (int)(entity.FileNames.Sum(fileName => new FileInfo(Path.Combine(entity.RootPath, fileName)).Length) >> 20); // Get disk usage in MB
 
                         // Sweep cache for space.
                         int freeSpaceInMB;
@@ -712,7 +723,10 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
                 try
                 {
                     // Check if Guid of folder is not in dictionary of resources in use.
-                    if (!m_ResourcesInUse.ContainsKey(new Guid(dirInfo.Name)))
+                    bool inUse;
+                    lock (m_ConsumerSyncRoot)
+                        inUse = m_ResourcesInUse.ContainsKey(new Guid(dirInfo.Name));
+                    if (!inUse)
                     {
                         // Begin try block (encapsulates invalid operations).
                         try
