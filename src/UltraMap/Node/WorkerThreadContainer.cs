@@ -221,8 +221,6 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
 
                         m_WorkerThreadParameters = null;
                         m_Thread = null;
-
-                        m_Disposed = true;
                     }
                 }
 
