@@ -833,7 +833,6 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
 
         #region Private methods
 
-        // Class WorkerSubService
         private bool InitializeTaskProcessingServiceHost()
         {
             m_TaskProcessingServiceHost = new ServiceHost(this);
