@@ -310,9 +310,9 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
 
                 m_SubServiceStatus = new NodeStatus("WorkerSubService", GpuTasksSupported, m_MaxNumberOfCpuProcessSlots, m_MaxNumberOfGpuProcessSlots);
                 m_SubServiceStatus.NodeInfo.Subscribed = m_Subscribed;
-                m_SubServiceStatus.NodeInfo.WorkerConfig.ProcessConfig.ProcessFeature = (ProcessFeature)(int)(ProcessFeature.CpuProcessing |
+                m_SubServiceStatus.NodeInfo.WorkerConfig.ProcessConfig.ProcessFeature = ProcessFeature.CpuProcessing |
                                                                                                              (m_RiTaskProcessingEnabled ? ProcessFeature.RiTaskProcessing : ProcessFeature.None) |
-                                                                                                             (m_GpuProcessingEnabled ? ProcessFeature.GpuProcessing : ProcessFeature.None));
+                                                                                                             (m_GpuProcessingEnabled ? ProcessFeature.GpuProcessing : ProcessFeature.None);
 
                 // Initialize WCF hosts
                 m_SubServiceStatus.IsHealthy = InitializeTaskProcessingServiceHost();
@@ -1141,8 +1141,8 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
                                     }
                                 }
 
-                                double dataCopiedMB = parameters.DataCopied.Value2 > 0 ? Converter.Convert((double)parameters.DataCopied.Value2, UnitBinary.BYTE, UnitBinary.MEGA) : 0;
-                                double dataToCopyMB = parameters.DataCopied.Value1 > 0 ? Converter.Convert((double)parameters.DataCopied.Value1, UnitBinary.BYTE, UnitBinary.MEGA) : 0;
+                                double dataCopiedMB = parameters.DataCopied.Value2 > 0 ? Converter.Convert(parameters.DataCopied.Value2, UnitBinary.BYTE, UnitBinary.MEGA) : 0;
+                                double dataToCopyMB = parameters.DataCopied.Value1 > 0 ? Converter.Convert(parameters.DataCopied.Value1, UnitBinary.BYTE, UnitBinary.MEGA) : 0;
                                 double rateMBperSec = dataCopiedMB / Math.Max(1, step.Duration.TotalSeconds);
 
                                 string resultData;
