@@ -1440,10 +1440,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
                     process.ErrorDataReceived += (obj, args) =>
                     {
                         if (args != null && !string.IsNullOrEmpty(args.Data))
-                        {
-                            if (args != null && !string.IsNullOrEmpty(args.Data))
-                                stdErr.AppendLine(args.Data);
-                        }
+                            stdErr.AppendLine(args.Data);
                     };
 
                     if (process.Start())
@@ -1720,7 +1717,6 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
 
         private bool CopyDirectoryToDestination(out ValuePair<Int64, Int64> bytesCopied, out int filesCopied, string srcPath, string targetDir, Microsoft.UltraCam.UltraMap.Framework.Core.Processing.Data.CopyAction copyAction, TaskParams taskParams, MessageContext logContext)
         {
-            Microsoft.UltraCam.Core.Managed.Status copyStatus = new Microsoft.UltraCam.Core.Managed.Status();
             bytesCopied = new ValuePair<long, long>(0, 0);
             filesCopied = 0;
 
@@ -1734,7 +1730,6 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
                     // update the number of bytes of data to be transferred
                     bytesCopied.Value1 = files2Move.Sum(file=>file.Length);
 
-                    int numberOfErrors = 0;
                     try
                     {
                         foreach (FileInfo fileInfo in new List<FileInfo>(files2Move.ToArray()))
@@ -1761,7 +1756,6 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
                     }
                     catch (Exception ex)
                     {
-                        numberOfErrors++;
                         LogError(logContext, ex, "Unexpected exception while moving process output to target directory.");
                     }
                 }
@@ -1776,7 +1770,6 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
 
         private bool CopyFileToDestination(out ValuePair<Int64, Int64> bytesCopied, string srcFile, string dstFile, Microsoft.UltraCam.UltraMap.Framework.Core.Processing.Data.CopyAction copyAction, TaskParams taskParams, MessageContext logContext)
         {
-            Microsoft.UltraCam.Core.Managed.Status copyStatus = new Microsoft.UltraCam.Core.Managed.Status();
             bool copySuccess = false;
             bytesCopied = new ValuePair<long, long>(0, 0);
 
@@ -1785,7 +1778,6 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
                 try
                 {
                     FileInfo srcFileInfo = new FileInfo(srcFile);
-                    string srcDirectory = srcFileInfo.DirectoryName + @"\";
                     bytesCopied.Value1 = srcFileInfo.Length;
                     int numberOfErrors = 0;
 
@@ -1839,7 +1831,6 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
             if (parameters.UpdateTaskStateRequired)
             {
                 // request remote task update in its on thread, so that this thread returns to driver immediately.
-                string keyTaskGlobalID = parameters.ProcessIdentifier.Task.GlobalId;
                 Func<IProxyTaskResult> update = () =>
                 {
                     LogVerbose(parameters.Context, "Transfer task result.");
