@@ -1147,9 +1147,9 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
 
                                 string resultData;
                                 if (dataToCopyMB != dataCopiedMB)
-                                    resultData = string.Format("{0}MB of {1}MB @ {2}MB/s".Format(dataCopiedMB.ToString("F02"), dataToCopyMB.ToString("F02"), rateMBperSec.ToString("F02")));
+                                    resultData = "{0}MB of {1}MB @ {2}MB/s".Format(dataCopiedMB.ToString("F02"), dataToCopyMB.ToString("F02"), rateMBperSec.ToString("F02"));
                                 else
-                                    resultData = string.Format("{0}MB @ {1}MB/s".Format(dataCopiedMB.ToString("F02"), rateMBperSec.ToString("F02")));
+                                    resultData = "{0}MB @ {1}MB/s".Format(dataCopiedMB.ToString("F02"), rateMBperSec.ToString("F02"));
 
                                 if (!step.Skipped)
                                 {
@@ -1536,7 +1536,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
                                     }
                                     else
                                     {
-                                        executionStep.AddTaskError(ComponentType.TaskProcessHost, TaskExecutionEnvironment.Error.ERROR_TASK_EXECUTOR.code, string.Format("Task execution process failed. Details: The task seems to be crashed."));
+                                        executionStep.AddTaskError(ComponentType.TaskProcessHost, TaskExecutionEnvironment.Error.ERROR_TASK_EXECUTOR.code, "Task execution process failed. Details: The task seems to be crashed.");
                                         LogError(parameters.Context, "Task execution process seems to be crashed (proc_exit_code=<{0}>).".Format(processExitCode));
 
                                         return false;
@@ -1629,7 +1629,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
         private bool MoveResult(out ValuePair<Int64, Int64> bytesMoved, WorkerThreadParameters parameters, ExecutionStep executionStep, TaskDefinition executableTask)
         {
             // sending results to target directory
-            string msg = string.Format("Move Result (src=<" + executableTask.ResultDirectory + "> dest=<" + executableTask.TargetDir + ">).");
+            string msg = "Move Result (src=<" + executableTask.ResultDirectory + "> dest=<" + executableTask.TargetDir + ">).";
             LogVerbose(parameters.Context, msg);
 
             int filesMoved;
@@ -1653,7 +1653,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
         private bool MoveLogs(out ValuePair<Int64, Int64> bytesMoved, WorkerThreadParameters parameters, ExecutionStep executionStep, TaskDefinition executableTask)
         {
             string destination = !string.IsNullOrEmpty(executableTask.TargetLoggingDir) ? executableTask.TargetLoggingDir : executableTask.TargetDir;
-            string msg = string.Format("Move log information (src=<" + executableTask.LoggingDirectory + "> dest=<" + destination + ">).");
+            string msg = "Move log information (src=<" + executableTask.LoggingDirectory + "> dest=<" + destination + ">).";
             LogVerbose(parameters.Context, msg);
 
             int filesMoved;
@@ -2116,7 +2116,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
             }
             if (step.Skipped)
             {
-                msg = string.Format("Execution step '{0}' skipped.".Format(step.Description));
+                msg = "Execution step '{0}' skipped.".Format(step.Description);
                 loglevel = TraceLevel.Warning;
                 if (step.HasError == true)
                 {
@@ -2128,11 +2128,11 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
             {
                 if (step.HasError == false)
                 {
-                    msg = string.Format("Execution step '{0}' finished successfully (duration=<{1}>).".Format(step.Description, durationString));
+                    msg = "Execution step '{0}' finished successfully (duration=<{1}>).".Format(step.Description, durationString);
                 }
                 else
                 {
-                    msg = string.Format("Execution step '{0}' finished with an error (task_exit_code (framework/custom)=<{1}/{2}>, duration=<{3}>).".Format(step.Description, step.ExitCode, step.CustomExitCode, durationString));
+                    msg = "Execution step '{0}' finished with an error (task_exit_code (framework/custom)=<{1}/{2}>, duration=<{3}>).".Format(step.Description, step.ExitCode, step.CustomExitCode, durationString);
                     if (errorAsWarning == false)
                         loglevel = TraceLevel.Error;
                     else
@@ -2145,7 +2145,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
 
         private void LogExceptionExecutionStep(MessageContext context, ExecutionStep step, Exception ex)
         {
-            string msg = string.Format("Execution step '{0}' caused an unexpected exception (task_exit_code (framework/custom)=<{1}/{2}>).".Format(step.Description, step.ExitCode, step.CustomExitCode));
+            string msg = "Execution step '{0}' caused an unexpected exception (task_exit_code (framework/custom)=<{1}/{2}>).".Format(step.Description, step.ExitCode, step.CustomExitCode);
             LogError(context, ex, msg);
         }
 
