@@ -782,7 +782,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
             // Start download.
             try
             {
-                return DownloadFilesToChache(contentToDownload.Id, contentToDownload.FullPath, filesToDownload, logMsgContext);
+                return DownloadFilesToCache(contentToDownload.Id, contentToDownload.FullPath, filesToDownload, logMsgContext);
             }
             catch (System.Threading.ThreadAbortException e)
             {
@@ -831,7 +831,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
                     }
                 }
 
-                return DownloadFilesToChache(entity.Id, entity.RootPath, filesToDownload, logMsgContext);
+                return DownloadFilesToCache(entity.Id, entity.RootPath, filesToDownload, logMsgContext);
             }
             catch (System.Threading.ThreadAbortException e)
             {
@@ -857,7 +857,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
         /// <param name="rootPath">Root path of file set to download.</param>
         /// <param name="filesToDownload">Files to download.</param>
         /// <param name="logMsgContext">Context data for logging.</param>
-        private bool DownloadFilesToChache(Guid fileSetId, string rootPath, List<FileInfo> filesToDownload, MessageContext logMsgContext)
+        private bool DownloadFilesToCache(Guid fileSetId, string rootPath, List<FileInfo> filesToDownload, MessageContext logMsgContext)
         {
             // Copy publishing resources to cache.
             foreach (FileInfo fileInfo in filesToDownload)
