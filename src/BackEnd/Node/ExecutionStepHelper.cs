@@ -19,7 +19,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
 
         #region Fields
         private Dictionary<ExecutionStepType, ExecutionStep> m_ExecutionSteps;
-        private DateTime ExecutionStepStart;
+        private DateTime m_ExecutionStepStart;
         #endregion Fields
 
         #region Construction
@@ -32,13 +32,13 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
         #region Methods
         internal void SetStarted()
         {
-            ExecutionStepStart = DateTime.Now;
+            m_ExecutionStepStart = DateTime.Now;
         }
         internal void SetFinished(ExecutionStep step)
         {
             if (step.Duration.Ticks <= 0)
             {
-                step.Duration = DateTime.Now.Subtract(ExecutionStepStart);
+                step.Duration = DateTime.Now.Subtract(m_ExecutionStepStart);
             }
 
             step.Finished = true;
@@ -47,7 +47,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
         {
             if (addDuration)
             {
-                step.Duration = DateTime.Now.Subtract(ExecutionStepStart);
+                step.Duration = DateTime.Now.Subtract(m_ExecutionStepStart);
             }
 
             step.Skipped = true;

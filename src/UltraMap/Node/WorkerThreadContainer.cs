@@ -56,7 +56,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
         // AfterFinisehd WOrkerThreadmethod
         private AfterFinished m_MethodAfterFinished;
 
-        private Func<WorkerThreadParameters, IProxyTaskResult> CheckTaskOwnerShipDelegate;
+        private Func<WorkerThreadParameters, IProxyTaskResult> m_CheckTaskOwnerShipDelegate;
 
         internal WorkerThreadContainer(ProcessDescriptor processIdentifier, TaskParams taskParams,
             WorkerThreadMethod workMethod, AfterFinished afterFinishedMethod, Func<WorkerThreadParameters, IProxyTaskResult> checkTaskOwnership,
@@ -76,7 +76,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
             m_TaskOwnerShipCheckTimer = new Timer(CheckTaskOwnerShipTimerElapsed, null, System.Threading.Timeout.Infinite,
                 System.Threading.Timeout.Infinite);
 
-            CheckTaskOwnerShipDelegate = checkTaskOwnership;
+            m_CheckTaskOwnerShipDelegate = checkTaskOwnership;
         }
 
         /// <summary>
@@ -133,7 +133,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
             {
                 Tracer.Verbose(LogHelper.CreateLogMessage(m_WorkerThreadParameters.Context, "Request to check task process ownership."));
 
-                IProxyTaskResult result = CheckTaskOwnerShipDelegate(m_WorkerThreadParameters);
+                IProxyTaskResult result = m_CheckTaskOwnerShipDelegate(m_WorkerThreadParameters);
                 if (result.HasError)
                 {
                     string msg = string.Empty;
