@@ -187,8 +187,7 @@ namespace Microsoft.UltraCam.Core.Managed.Units
     {
         BYTE = 0,
         MEGA = 2,
-        Mega = 2,
-        Giga = 3,
+        GIGA = 3,
     }
 
     public static class Converter

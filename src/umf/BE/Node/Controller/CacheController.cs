@@ -53,7 +53,7 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
         public CacheController(string resourceCacheDirectory, int maxCacheSizeinGB)
         {
             m_ResourceCacheDirectory = Path.Combine(resourceCacheDirectory, ResourcePath);
-            m_MaxCacheSizeInMB = (int)Converter.Convert(maxCacheSizeinGB, UnitBinary.Giga, UnitBinary.Mega);
+            m_MaxCacheSizeInMB = (int)Converter.Convert(maxCacheSizeinGB, UnitBinary.GIGA, UnitBinary.MEGA);
             m_ResourcesInUse = new Dictionary<Guid, List<object>>();
             m_ConsumerSyncRoot = new object();
             m_FileCheckSyncRoot = new object();
