@@ -773,10 +773,9 @@ namespace Microsoft.UltraCam.UltraMap.Framework.Node
             }
             else
             {
-                DirectoryInfo dictInfo = new DirectoryInfo(contentToDownload.FullPath);
+                DirectoryInfo dirInfo = new DirectoryInfo(contentToDownload.FullPath);
 
-                FileInfo[] tmpFilesToDownload = dictInfo.GetFiles("*", SearchOption.AllDirectories);
-                filesToDownload.AddRange(tmpFilesToDownload);
+                filesToDownload.AddRange(dirInfo.GetFiles("*", SearchOption.AllDirectories));
             }
 
             // Start download.
